@@ -1,0 +1,9 @@
+namespace ZenlaNia.Garvetro.DbServer.Management
+{
+    public enum EmailNotificationType
+    {
+        Disabled,
+        OnlyFailedBackups,
+        SuccessAndFailedBackups
+    }
+}
