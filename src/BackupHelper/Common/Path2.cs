@@ -11,7 +11,7 @@ namespace System.IO
                 File.Delete(file);
                 return true;
             }
-            catch (Exception)
+            catch
             {
                 if (throwException)
                     throw;

@@ -3,7 +3,7 @@ namespace ZenlaNia.Garvetro.DbServer.Management
     public class EmailProvider
     {
         public string Host { get; set; }
-        public int Port { get; set; } = 25;
+        public int Port { get; set; }
         public bool EnableSsl { get; set; }
         public string UserName { get; set; }
         public string Password { get; set; }
