@@ -21,7 +21,7 @@ namespace ZenlaNia.Garvetro.DbServer.Backup
             var databaseBackup = new DatabaseBackup(databasebackupInfo);
             var directory = new DirectoryInfo(databaseBackup.Directory);
             var backupGenerationsRemovedMessage = string.Empty;
-            var backupDirectoryAccessible = System.IO.Path2.TryCreateFile(directory, false);
+            var backupDirectoryAccessible = Path2.TryCreateFile(directory, false);
             try
             {
                 if (!directory.Exists)
@@ -35,7 +35,7 @@ namespace ZenlaNia.Garvetro.DbServer.Backup
                     if (backupDirectoryAccessible)
                     {
                         var filesToRemove = backupFilesInDirectory
-                            .Select(backupFile => new { File = backupFile, CreateDate = new System.IO.FileInfo(backupFile).CreationTime })
+                            .Select(backupFile => new { File = backupFile, CreateDate = new FileInfo(backupFile).CreationTime })
                             .OrderBy(pair => pair.CreateDate)
                             .Select(pair => pair.File)
                             .Take(backupFilesInDirectory.Count() + 1 - databasebackupInfo.MaximumBackupGenerations)
@@ -44,7 +44,7 @@ namespace ZenlaNia.Garvetro.DbServer.Backup
                         {
                             try
                             {
-                                System.IO.File.Delete(file);
+                                File.Delete(file);
                             }
                             catch (System.Exception ex)
                             {
@@ -69,7 +69,7 @@ namespace ZenlaNia.Garvetro.DbServer.Backup
                 if (backupDirectoryAccessible)
                 {
                     var logMessage = string.IsNullOrEmpty(backupGenerationsRemovedMessage) ? System.StringUtility.FormatString(Resources.DbServerManager.DbServerManager_BackupConfig_ErrorRaised, ex.Message + "\n\n" + Resources.DbServerManager.DbServerManager_Details + "\n\n") : System.StringUtility.FormatString(Resources.DbServerManager.DbServerManager_BackupConfig_ErrorRaised, backupGenerationsRemovedMessage + "\n\n" + ex.Message + "\n\n" + Resources.DbServerManager.DbServerManager_Details + "\n\n");
-                    System.IO.File.WriteAllText(databaseBackup.LogFile, logMessage);
+                    File.WriteAllText(databaseBackup.LogFile, logMessage);
                     logFile = databaseBackup.LogFile;
                 }
                 else
