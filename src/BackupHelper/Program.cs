@@ -160,10 +160,10 @@ namespace ZenlaNia.Garvetro.DbServer.Backup
         {
             try
             {
-                var configFile = BackupConfiguration.Load();
-                if (!configFile.Databases.Any())
+                var backupConfiguration = BackupConfiguration.Load();
+                if (!backupConfiguration.Databases.Any())
                     return;
-                Run(configFile);
+                Run(backupConfiguration);
             }
             catch (System.Exception ex)
             {
